@@ -1,0 +1,6 @@
+namespace Intel.PerfTune.Instrumentation.Core
+{
+    public sealed class Logger : LoggerBase<Logger>
+    {
+    }
+}
