@@ -111,6 +111,13 @@ namespace Intel.PerfTune.Monitoring.Tests
             Assert.True(calls.Last() - calls.First() < TimeSpan.FromSeconds(4), "The second call did not follow the interval.");
             Thread.Sleep(3000);
             Assert.Equal(2, calls.Count);
+
+            // A monitor that no plug-in has gets no reading, and the other monitors still come.
+            MonitorEventArgs withUnknown = null;
+            monitoring.Register(new List<MonitorID> { new MonitorID("FanSpeed"), new MonitorID("CpuTemp") }, (sender, args) => withUnknown = args);
+            WaitUntil(() => withUnknown != null);
+            Assert.Null(withUnknown.Values[new MonitorID("FanSpeed")].ID);
+            Assert.Equal("45", Reading(withUnknown, "CpuTemp"));
         }
 
         [Fact]
@@ -133,6 +140,25 @@ namespace Intel.PerfTune.Monitoring.Tests
             Assert.Equal("3400", Reading(received, "CoreClock"));
             Thread.Sleep(7000);
             Assert.Equal(1, calls);
+
+            // Adding and removing while many registrations are due must not deadlock with the registration thread.
+            for (int i = 0; i < 2000; i++)
+            {
+                object target = new object();
+                monitoring.Register(cpuTemp, (sender, args) => target.GetHashCode(), TimeSpan.Zero);
+            }
+            Thread subscriber = new Thread(() =>
+            {
+                Stopwatch subscribing = Stopwatch.StartNew();
+                while (subscribing.Elapsed < TimeSpan.FromSeconds(3))
+                {
+                    monitoring.Monitor += handler;
+                    monitoring.Monitor -= handler;
+                }
+            });
+            subscriber.IsBackground = true;
+            subscriber.Start();
+            Assert.True(subscriber.Join(TimeSpan.FromSeconds(10)), "Subscribing deadlocked.");
         }
 
         [Fact]

@@ -261,7 +261,7 @@ namespace Intel.PerfTune.Monitoring
                             
                             lock (syncLock)
                             {
-                                currentValue = initializedMonitors[reg.ID].CurrentValue;
+                                currentValue = initializedMonitors.ContainsKey(reg.ID) ? initializedMonitors[reg.ID].CurrentValue : null;
                             }
                             callbacksToMake[reg.Callback].Add(reg.ID, new Value(currentValue));
                             registrationsToRemove.Add(reg);
@@ -345,17 +345,21 @@ namespace Intel.PerfTune.Monitoring
         {
             add
             {
+                IList<MonitorID> monitors;
                 lock(syncLock)
                 {
-                    ((IMonitoring)this).Register(initializedMonitors.Keys.ToList().AsReadOnly(), value);                    
+                    monitors = initializedMonitors.Keys.ToList().AsReadOnly();
                 }
+                ((IMonitoring)this).Register(monitors, value);
             }
             remove
             {
+                IList<MonitorID> monitors;
                 lock(syncLock)
                 {
-                    ((IMonitoring)this).Unregister(initializedMonitors.Keys.ToList().AsReadOnly(), value);
+                    monitors = initializedMonitors.Keys.ToList().AsReadOnly();
                 }
+                ((IMonitoring)this).Unregister(monitors, value);
             }
         }
 
