@@ -144,6 +144,7 @@ namespace Intel.PerfTune.Monitoring.Tests
             // Adding and removing while many registrations are due must not deadlock with the registration thread.
             for (int i = 0; i < 2000; i++)
             {
+                // Each callback holds its own object, so that each is a registration of its own.
                 object target = new object();
                 monitoring.Register(cpuTemp, (sender, args) => target.GetHashCode(), TimeSpan.Zero);
             }
