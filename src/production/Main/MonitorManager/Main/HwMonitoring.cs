@@ -219,7 +219,7 @@ namespace Intel.PerfTune.Monitoring
 
                     foreach (KeyValuePair<IMonitoringImpl, List<MonitorID>> kvp in monitorsToRead)
                     {
-                        ((IMonitoringImpl)kvp.Key).ReadMonitorValue(kvp.Value, MonitoringImplReadResponse);
+                        kvp.Key.ReadMonitorValue(kvp.Value, MonitoringImplReadResponse);
                     }
 
                     // Sleep a bit before we check to see if we need to read any more values
