@@ -103,11 +103,9 @@ namespace Intel.PerfTune.Monitoring
             
             lock (clientRegistrationLock)
             {
-                const int clientCountIndex = 0;
-
                 int clientCount = remotingClientTracking.AtomicSubscribe(OnAllClientsUnregistered, OnRemotingClientPresent);
 
-                if (clientCount == clientCountIndex)
+                if (clientCount == 0)
                 {
                     Intel.PerfTune.Instrumentation.LoggerBase<Logger>.Trace("HwMonitoring: Initialization has determined that there are zero registered clients. Suspending hardware monitoring.");
 
