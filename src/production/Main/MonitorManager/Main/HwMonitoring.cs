@@ -240,14 +240,14 @@ namespace Intel.PerfTune.Monitoring
             try
             {
                 Dictionary<EventHandler<MonitorEventArgs>, Dictionary<MonitorID, IValue>> callbacksToMake = new Dictionary<EventHandler<MonitorEventArgs>, Dictionary<MonitorID, IValue>>();
-                List<DelayRegistrationInfo> registrationsToRemove = new List<DelayRegistrationInfo>();
+                List<DelayRegistrationInfo> registrationsToReschedule = new List<DelayRegistrationInfo>();
                 ValueID currentValue = null;
 
                 Intel.PerfTune.Instrumentation.LoggerBase<Logger>.Trace("HwMonitoring: Starting registration control thread.");
                 while (false == stopControlThread)
                 {
                     callbacksToMake.Clear();
-                    registrationsToRemove.Clear();
+                    registrationsToReschedule.Clear();
                     lock (registrationLock)
                     {
                         foreach (var reg in delayRegistrations.Where(v => DateTime.Now >= v.NextUpdate))
@@ -262,10 +262,10 @@ namespace Intel.PerfTune.Monitoring
                                 currentValue = initializedMonitors.ContainsKey(reg.ID) ? initializedMonitors[reg.ID].CurrentValue : null;
                             }
                             callbacksToMake[reg.Callback].Add(reg.ID, new Value(currentValue));
-                            registrationsToRemove.Add(reg);
+                            registrationsToReschedule.Add(reg);
                         }
                         
-                        foreach (var reg in registrationsToRemove)
+                        foreach (var reg in registrationsToReschedule)
                         {
                             reg.NextUpdate = DateTime.Now.Add(reg.UpdateInterval);
                         }
